@@ -1,0 +1,13 @@
+using Avalonia.Controls;
+
+namespace OpenNetMeter.Views.MainWindowTabs
+{
+    public partial class HistoryView : UserControl
+    {
+        public HistoryView()
+        {
+            // Loads History.axaml, whose compiled bindings expect a HistoryViewModel DataContext.
+            InitializeComponent();
+        }
+    }
+}
