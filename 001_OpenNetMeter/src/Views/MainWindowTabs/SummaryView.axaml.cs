@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using OpenNetMeter.ViewModels;
 using OpenNetMeter.ViewModels.MainWindowTabs;
 
@@ -13,5 +14,9 @@ public partial class SummaryView : UserControl
     {
         // Must run before any named control in the layout is accessed.
         InitializeComponent();
+        TrendBarsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)SummaryTemplates.BuildBarsPanel());
+        TrendBarsList.ItemTemplate = new FuncDataTemplate<WeeklyTrendBarViewModel>((_, _) => SummaryTemplates.BuildBar());
+        UsageRowsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)SummaryTemplates.BuildItemsPanel());
+        UsageRowsList.ItemTemplate = new FuncDataTemplate<SummaryUsageRowViewModel>((_, _) => BuildUsageRow());
     }
 }
