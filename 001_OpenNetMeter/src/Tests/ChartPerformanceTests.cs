@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using Avalonia.Headless.XUnit;
 using OpenNetMeter.Views.Controls.Charting;
 
 namespace OpenNetMeter.Tests;
@@ -9,7 +10,7 @@ namespace OpenNetMeter.Tests;
 /// </summary>
 public class ChartPerformanceTests
 {
-    [Fact]
+    [AvaloniaFact]
     public void Pen_cache_returns_the_same_pen_instance_for_the_same_brush_and_stroke()
     {
         // Four slots; the tests use slots 0 and 1 only.
@@ -24,7 +25,7 @@ public class ChartPerformanceTests
         Assert.Equal(1, caches.BuildCount);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void Pen_cache_rebuilds_when_brush_or_thickness_changes_and_isolates_slots()
     {
         var caches = new PenCache(4);
