@@ -13,7 +13,7 @@ internal static class EventLogger
     public static void Info(string message) => Write("INFO", message);
 
     public static void Error(string message, Exception? ex = null, int eventId = 0, int category = 0)
-        => Write("ERROR", ex is null ? $"{message} (event {eventId}, category {category})" : $"{message} (event {eventId}, category {category}): {ex}");
+        => Write("ERROR", $"[{eventId}/{category}] {message}{(ex is null ? string.Empty : ": " + ex)}");
 
     private static void Write(string level, string message)
     {
