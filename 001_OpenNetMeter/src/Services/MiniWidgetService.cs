@@ -76,7 +76,6 @@ internal sealed class MiniWidgetService : IMiniWidgetService
             return;
 
         window.Hide();
-        settings.Save();
         VisibilityChanged?.Invoke(false);
     }
 
