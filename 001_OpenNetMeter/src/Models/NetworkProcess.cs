@@ -183,7 +183,7 @@ internal sealed class NetworkProcess : INetworkCaptureService
         if (OperatingSystem.IsWindows())
         {
             var index = NetworkRoute.GetBestInterfaceIndex();
-            return index is null ? null : up.FirstOrDefault(n => n.GetIPProperties().GetIPv4Properties()?.Index == index);
+            return index is null ? null : up.FirstOrDefault(n => n.Supports(NetworkInterfaceComponent.IPv4) && n.GetIPProperties().GetIPv4Properties()?.Index == index);
         }
 
         return up.FirstOrDefault(n => n.GetIPProperties().GatewayAddresses.Count > 0);
