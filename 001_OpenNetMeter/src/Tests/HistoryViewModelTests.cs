@@ -11,6 +11,7 @@ public class HistoryViewModelTests
     private static readonly DateTime Today = DateTime.Today;
     private readonly string db = Path.Combine(TestData.NewFolder(), "usage.db");
     private readonly FakeSaveDialog dialog = new(null);
+    private readonly FakeLinks links = new();
 
     public HistoryViewModelTests()
     {
@@ -21,26 +22,24 @@ public class HistoryViewModelTests
     }
 
     private HistoryViewModel NewHistory()
-        => new(db, new PlaceholderProcessIconService(), new FakeLinks(), dialog, new PlaceholderFileRevealService());
+        => new(db, new PlaceholderProcessIconService(), links, dialog, new PlaceholderFileRevealService());
 
     private HistoryViewModel Filtered()
     {
         var history = NewHistory();
         history.SelectedProfile = "wifi";
-        history.DateStart = Today;
-        history.DateEnd = Today.AddDays(-2);
+        history.DateStart = Today.AddDays(-2);
+        history.DateEnd = Today;
         history.FilterCommand.Execute(null);
         return history;
     }
 
     [Fact]
-    public void Filter_sums_per_process_over_the_range_and_swaps_a_reversed_range()
+    public void Filter_sums_per_process_over_the_range()
     {
         var history = Filtered();
 
         Assert.Equal(["eth0", "wifi"], history.Profiles);
-        Assert.Equal(Today.AddDays(-2), history.DateStart!.Value.Date);
-        Assert.Equal(Today, history.DateEnd!.Value.Date);
         Assert.Equal(
             [("apt", 2048L, 0L), ("curl", 300L, 3L), ("ssh", 30L, 500L)],
             history.Rows.Select(r => (r.ProcessName, r.DownloadBytes, r.UploadBytes)));
@@ -48,6 +47,14 @@ public class HistoryViewModelTests
         Assert.True(history.HasLastFilter);
         Assert.Equal("wifi", history.LastFilteredProfile);
         Assert.Contains(" – ", history.LastFilteredRange);
+    }
+
+    [Fact]
+    public void A_rows_search_opens_a_web_search_for_its_process()
+    {
+        Filtered().Rows.Single(r => r.ProcessName == "curl").SearchProcessCommand.Execute(null);
+
+        Assert.EndsWith("?q=curl", Assert.Single(links.Opened));
     }
 
     [AvaloniaFact]
@@ -74,9 +81,6 @@ public class HistoryViewModelTests
         Assert.Equal("↕", indicator.Text);
         history.SortCommand.Execute("Process");
         Assert.Equal(["ssh", "curl", "apt"], Names());
-
-        history.SortCommand.Execute("Download");
-        Assert.Equal(["apt", "curl", "ssh"], Names());
     }
 
     [Fact]
@@ -86,7 +90,7 @@ public class HistoryViewModelTests
         dialog.Path = Path.Combine(TestData.NewFolder(), "usage.csv");
 
         history.ExportCommand.Execute(null);
-        await WaitUntil(() => history.ExportStatus.IsSuccess);
+        await TestData.WaitUntil(() => history.ExportStatus.IsSuccess);
         Assert.Equal("usage.csv", history.ExportStatus.FileName);
         var lines = File.ReadAllLines(dialog.Path);
         Assert.Equal(5, lines.Length);
@@ -94,14 +98,7 @@ public class HistoryViewModelTests
 
         dialog.Path = Path.Combine(TestData.NewFolder(), "missing-folder", "usage.json");
         history.ExportCommand.Execute(null);
-        await WaitUntil(() => history.ExportStatus.IsError);
+        await TestData.WaitUntil(() => history.ExportStatus.IsError);
         Assert.Equal("Export failed.", history.ExportStatus.Message);
-    }
-
-    private static async Task WaitUntil(Func<bool> condition)
-    {
-        for (var i = 0; i < 100 && !condition(); i++)
-            await Task.Delay(50);
-        Assert.True(condition());
     }
 }

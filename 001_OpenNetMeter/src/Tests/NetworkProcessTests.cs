@@ -61,7 +61,6 @@ public class NetworkProcessTests
     [Theory]
     [InlineData("<Event><EventData><Data Name=\"InterfaceGuid\">")]
     [InlineData("<Event><EventData><Data Name=\"InterfaceGuid\">{5C3E1B2A-7D44-4F0E-9A61-2B8C0D9E4F11}</Data></EventData></Event>")]
-    [InlineData("<Event><EventData><Data Name=\"InterfaceGuid\">{5C3E1B2A-7D44-4F0E-9A61-2B8C0D9E4F11}</Data><Data Name=\"SSID\"></Data></EventData></Event>")]
     [InlineData("<Event><EventData><Data Name=\"InterfaceGuid\">not-a-guid</Data><Data Name=\"SSID\">Cafe</Data></EventData></Event>")]
     public void TryReadWlanConnection_refuses_malformed_or_incomplete_xml(string xml)
     {

@@ -117,6 +117,26 @@ public class SummaryViewModelTests
     }
 
     [AvaloniaFact]
+    public async Task A_stopped_recording_exports_a_row_per_process()
+    {
+        var path = Path.Combine(TestData.NewFolder(), "recording.csv");
+        var summary = TestData.NewSummary(capture, TestData.NewSettings(), db, new FakeSaveDialog(path));
+        RecordingResultsViewModel? results = null;
+        summary.RecordingFinished += (_, r) => results = r;
+
+        summary.RecordCommand.Execute(null);
+        capture.Send(new ProcessTraffic("curl", 2048, 1024), new ProcessTraffic("ssh", 300, 40));
+        summary.RecordCommand.Execute(null);
+        results!.ExportCommand.Execute(null);
+
+        await TestData.WaitUntil(() => results.ExportStatus.IsSuccess);
+        var lines = File.ReadAllLines(path);
+        Assert.Equal(3, lines.Length);
+        Assert.Contains(lines, l => l.EndsWith(",curl,2048,1024"));
+        Assert.Contains(lines, l => l.EndsWith(",ssh,300,40"));
+    }
+
+    [AvaloniaFact]
     public void The_connection_chart_renders_samples_on_the_headless_platform()
     {
         var chart = new ConnectionChart { Width = 300, Height = 100 };

@@ -34,16 +34,21 @@ internal static class TestData
 
     public static AppSettings NewSettings() => AppSettings.Load(Path.Combine(NewFolder(), "settings.json"));
 
-    public static SummaryViewModel NewSummary(FakeCapture capture, AppSettings settings, string dbPath)
+    public static SummaryViewModel NewSummary(FakeCapture capture, AppSettings settings, string dbPath, IFileSaveDialogService? saveDialog = null)
         => new(capture, settings, dbPath, new InlineDispatcher(), new PlaceholderProcessIconService(),
-            new FakeLinks(), new PlaceholderFileSaveDialogService(), new PlaceholderFileRevealService());
+            new FakeLinks(), saveDialog ?? new PlaceholderFileSaveDialogService(), new PlaceholderFileRevealService());
+
+    public static async Task WaitUntil(Func<bool> condition)
+    {
+        for (var i = 0; i < 100 && !condition(); i++)
+            await Task.Delay(50);
+        Assert.True(condition());
+    }
 }
 
 /// <summary>A capture service whose adapter and traffic the test sets.</summary>
 internal sealed class FakeCapture : INetworkCaptureService
 {
-    public int RefreshCount;
-
     public event EventHandler<NetworkSnapshotChangedEventArgs>? NetworkChanged;
     public event EventHandler<NetworkTrafficBatchEventArgs>? TrafficBatchObserved;
 
@@ -62,7 +67,7 @@ internal sealed class FakeCapture : INetworkCaptureService
     public void Stop() { }
     public void Dispose() { }
     public IReadOnlyList<NetworkAdapterOption> GetAvailableAdapters() => [new("id-eth0", "eth0")];
-    public void RefreshAdapterSelection() => RefreshCount++;
+    public void RefreshAdapterSelection() { }
 }
 
 internal sealed class InlineDispatcher : IUiDispatcher

@@ -88,13 +88,6 @@ public sealed class HistoryViewModel : ViewModelBase
     {
         var start = (DateStart ?? DateTime.Today).Date;
         var end = (DateEnd ?? DateTime.Today).Date;
-        if (end < start)
-        {
-            (start, end) = (end, start);
-            DateStart = start;
-            DateEnd = end;
-        }
-
         return (start, end);
     }
 

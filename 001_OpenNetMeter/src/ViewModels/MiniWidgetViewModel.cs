@@ -103,7 +103,7 @@ public sealed class MiniWidgetViewModel : ViewModelBase, IDisposable
     /// </summary>
     internal void ApplyAppearance(bool darkMode, int transparency)
     {
-        var alpha = (byte)Math.Round(255 * (100 - Math.Clamp(transparency, 0, 100)) / 100.0);
+        var alpha = (byte)Math.Round(255 * (100 - transparency) / 100.0);
         BackgroundBrush = new SolidColorBrush(darkMode ? Color.FromArgb(alpha, 0x20, 0x20, 0x20) : Color.FromArgb(alpha, 0xF7, 0xF8, 0xFA));
         PinIcon = new DrawingImage(new GeometryDrawing
         {

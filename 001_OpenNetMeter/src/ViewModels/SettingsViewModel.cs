@@ -145,9 +145,8 @@ public sealed class SettingsViewModel : ViewModelBase
         get => settings.MiniWidgetTransparency;
         set
         {
-            var clamped = Math.Clamp(value, 0, 100);
-            if (Change(settings.MiniWidgetTransparency != clamped, () => settings.MiniWidgetTransparency = clamped))
-                miniWidget.RefreshAppearance(settings.DarkMode, clamped);
+            if (Change(settings.MiniWidgetTransparency != value, () => settings.MiniWidgetTransparency = value))
+                miniWidget.RefreshAppearance(settings.DarkMode, value);
         }
     }
 
