@@ -34,12 +34,17 @@ namespace OpenNetMeter.ViewModels
         /// <summary>
         /// The lambda captures the constructor parameters themselves, not the fields.
         /// </summary>
-        public ICommand SearchProcessCommand { get; } = new RelayCommand(() =>
+        public ICommand SearchProcessCommand { get; } = new RelayCommand(() => SearchOnline(externalLinkService, processName));
+
+        /// <summary>
+        /// Opens a web search for a process name; the Summary rows search the same way.
+        /// </summary>
+        internal static void SearchOnline(IExternalLinkService externalLinkService, string processName)
         {
             // Escaped so spaces, '&' or '#' in a process name stay inside the q parameter.
             var query = Uri.EscapeDataString(processName);
             externalLinkService.Open($"https://www.google.com/search?q={query}");
-        });
+        }
 
         public string DownloadText => ByteSizeFormatter.FormatBytes(DownloadBytes);
         public string UploadText => ByteSizeFormatter.FormatBytes(UploadBytes);

@@ -18,9 +18,7 @@ public sealed class SummaryUsageRowViewModel : ViewModelBase
     public SummaryUsageRowViewModel(string name, IExternalLinkService externalLinkService)
     {
         Name = name;
-        // The same web search the history rows offer.
-        SearchOnlineCommand = new RelayCommand(() =>
-            externalLinkService.Open($"https://www.google.com/search?q={Uri.EscapeDataString(name)}"));
+        SearchOnlineCommand = new RelayCommand(() => HistoryRowViewModel.SearchOnline(externalLinkService, name));
     }
 
     public string Name { get; }
