@@ -22,7 +22,7 @@ public sealed class ExternalLinkService : IExternalLinkService
 
         try
         {
-            Process.Start(new ProcessStartInfo { FileName = uri, UseShellExecute = true });
+            Process.Start(new ProcessStartInfo { FileName = uri, UseShellExecute = true })?.Dispose();
         }
         catch (Exception ex)
         {

@@ -324,7 +324,7 @@ namespace OpenNetMeter.Services
                         }
                     }
                     catch (System.ComponentModel.Win32Exception ex)
-                        when (ex.NativeErrorCode == 5 || ex.NativeErrorCode == unchecked((int)0x80004005))
+                        when (ex.NativeErrorCode == 5 || ex.HResult == unchecked((int)0x80004005))
                     {
                         // Access denied / unable to query: expected for protected/system
                         // processes; fall back to the default icon without any logging.
