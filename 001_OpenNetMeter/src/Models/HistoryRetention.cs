@@ -12,28 +12,28 @@ internal static class HistoryRetention
         ("60 days",  60),
         ("180 days", 180),
         ("1 year",   365),
-        ("Forever",  0),
+        ("Forever",  Forever),
     };
 
     public static DateTime? GetCutoff(DateTime today, int days)
     {
         // Null cutoff means nothing is dropped.
-        if (days == 0) return null;
+        if (days == Forever) return null;
         if (days < 0) days = DefaultDays;
         return today.Date.AddDays(-days);
     }
 
     public static int Normalize(int days)
     {
-        if (days == 0) return 0;
+        if (days == Forever) return Forever;
         if (days < 0) return DefaultDays;
         foreach (var (_, d) in Options)
         {
             // Options is ascending, so 100 rounds up to 180, and anything over 365 falls through
             // to Forever.
-            if (d != 0 && d >= days) return d;
+            if (d != Forever && d >= days) return d;
         }
-        return 0;
+        return Forever;
     }
 
     public static int IndexOf(int days)
@@ -47,8 +47,8 @@ internal static class HistoryRetention
     public static bool IsShorter(int newDays, int oldDays)
     {
         // Zero means Forever, the longest setting.
-        if (newDays == 0) return false;
-        if (oldDays == 0) return true;
+        if (newDays == Forever) return false;
+        if (oldDays == Forever) return true;
         return newDays < oldDays;
     }
 }

@@ -16,7 +16,6 @@ public sealed class AvaloniaFileSaveDialogService : IFileSaveDialogService
         if (window == null)
             return null;
 
-        var storageProvider = window.StorageProvider;
         var options = new FilePickerSaveOptions
         {
             Title = title,
@@ -29,7 +28,7 @@ public sealed class AvaloniaFileSaveDialogService : IFileSaveDialogService
             }).ToList()
         };
 
-        var result = await storageProvider.SaveFilePickerWithResultAsync(options);
+        var result = await window.StorageProvider.SaveFilePickerWithResultAsync(options);
         // Cancelling, or picking an item with no local path, gives null.
         if (result.File?.TryGetLocalPath() is not { } path)
             return null;

@@ -153,8 +153,8 @@ internal static class UsageExporter
             ((adapterProfileNames.Count > 1 ? "Profiles" : "Profile"),
                 adapterProfileNames.Count > 0 ? string.Join(", ", adapterProfileNames) : "None"),
             ("Period", FormatHtmlPeriod(rows, start, end)),
-            ("Total download", ByteSizeFormatter.FormatBytes(downTotal)),
-            ("Total upload", ByteSizeFormatter.FormatBytes(upTotal)),
+            (HtmlReport.TotalDownloadLabel, ByteSizeFormatter.FormatBytes(downTotal)),
+            (HtmlReport.TotalUploadLabel, ByteSizeFormatter.FormatBytes(upTotal)),
         ]);
 
         if (rows.Count == 0)

@@ -22,7 +22,7 @@ public sealed class SummaryViewModel : ViewModelBase
 {
     internal const int MaxSpeedSamples = 60;
     /// <summary>Height of the bar row built by the Summary view's bar template.</summary>
-    private const double BarRowHeight = 34;
+    internal const double BarRowHeight = 34;
     private static readonly TimeSpan TickInterval = TimeSpan.FromSeconds(1);
     private static readonly TimeSpan SaveInterval = TimeSpan.FromMinutes(1);
 
@@ -284,8 +284,7 @@ public sealed class SummaryViewModel : ViewModelBase
             if (!rowsByName.TryGetValue(name, out var row))
             {
                 row = new SummaryUsageRowViewModel(name, externalLinkService) { Icon = processIconService.GetCachedIcon(name) as IImage };
-                var newRow = row;
-                ProcessIconLoader.Attach(processIconService, name, icon => newRow.Icon = icon, dispatcher.Post);
+                ProcessIconLoader.Attach(processIconService, name, icon => row.Icon = icon, dispatcher.Post);
                 rowsByName[name] = row;
             }
 

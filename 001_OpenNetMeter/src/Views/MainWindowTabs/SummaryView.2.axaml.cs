@@ -4,6 +4,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
+using OpenNetMeter.ViewModels;
 namespace OpenNetMeter.Views.MainWindowTabs;
 partial class SummaryView : UserControl
 {
@@ -23,7 +24,7 @@ partial class SummaryView : UserControl
             var grid = new Grid();
             grid.RowDefinitions = new RowDefinitions
             {
-                new RowDefinition(new GridLength(34, GridUnitType.Pixel)),
+                new RowDefinition(new GridLength(SummaryViewModel.BarRowHeight, GridUnitType.Pixel)),
                 new RowDefinition(GridLength.Auto),
             };
             grid.Margin = new Thickness(1, 0, 1, 0);
