@@ -5,7 +5,7 @@ using OpenNetMeter.Utilities;
 namespace OpenNetMeter.Models;
 
 /// <summary>
-/// IP-helper route lookups for the Windows compatibility layer.
+/// IP-helper route lookups on Windows.
 /// </summary>
 internal static class NetworkRoute
 {

@@ -25,7 +25,7 @@ public sealed class AvaloniaWindowService : IWindowService
 
     public void ShowAbout()
     {
-        // Keep the first Avalonia slice lightweight.
+        // There is no About window, so this does nothing.
     }
 
     private static Window? GetMainWindow()
