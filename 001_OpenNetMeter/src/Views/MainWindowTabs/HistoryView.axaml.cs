@@ -6,7 +6,7 @@ namespace OpenNetMeter.Views.MainWindowTabs
     {
         public HistoryView()
         {
-            // Loads History.axaml, whose compiled bindings expect a HistoryViewModel DataContext.
+            // Loads HistoryView.axaml, whose compiled bindings expect a HistoryViewModel DataContext.
             InitializeComponent();
         }
     }
